@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+
+namespace Lib.Base
+{
+    /// <summary>
+    /// Puts a new trace id under "uber-trace-id" in the header, and takes it out again on Dispose.
+    /// </summary>
+    public class UberTraceId : IDisposable
+    {
+        private const string Key = "uber-trace-id";
+        private readonly Dictionary<string, object> _header;
+
+        public UberTraceId(Dictionary<string, object> header)
+        {
+            _header = header;
+            var id = Guid.NewGuid().ToString("N");
+            _header[Key] = $"{id}:{id.Substring(16)}:0:1";
+        }
+
+        public void Dispose()
+        {
+            _header.Remove(Key);
+        }
+    }
+}
