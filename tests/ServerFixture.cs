@@ -1,0 +1,71 @@
+using ClientServiceHost;
+using Microsoft.AspNetCore.Builder;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Xunit;
+
+// ClientManager is static: its tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Core.ClientService.Client.Tests
+{
+    /// <summary>
+    /// ClientServiceHost on free loopback ports.
+    /// </summary>
+    public sealed class ServerFixture : IAsyncLifetime
+    {
+        public WebApplication App { get; private set; }
+        public int Port { get; } = FreePort();
+        public int WebPort { get; } = FreePort();
+
+        public Task InitializeAsync()
+        {
+            App = ServiceHost.Create(Port, WebPort);
+            return App.StartAsync();
+        }
+
+        public async Task DisposeAsync()
+        {
+            await App.DisposeAsync();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+
+    /// <summary>
+    /// Points ClientManager at the fixture's server with a fresh temp folder, and closes it after each test.
+    /// </summary>
+    public abstract class ServerTests : IClassFixture<ServerFixture>, IDisposable
+    {
+        protected ServerTests(ServerFixture server)
+        {
+            Server = server;
+            Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            ClientManager.Init("localhost", server.Port, Path.Combine(Dir, "temp"));
+        }
+
+        protected ServerFixture Server { get; }
+        protected string Dir { get; }
+
+        protected static async Task LoginAsync(string user = "alice")
+        {
+            await ClientManager.ConnectAsync();
+            await ClientManager.LoginAsync(user, user + "-pwd", default);
+        }
+
+        public void Dispose()
+        {
+            ClientManager.Close();
+        }
+    }
+}
