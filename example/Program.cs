@@ -1,4 +1,6 @@
 using Core.ClientService.Client;
+using Core.ClientService.Model;
+using Core.Model;
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -16,6 +18,11 @@ namespace Example
             await ClientManager.ConnectAsync();
             var login = await ClientManager.LoginAsync(args[2], args[3], default);
             Console.WriteLine("Logged in as " + login.UserName);
+            var tgtPath = await ClientManager.MergeTranslateFileAsync(
+                new TranslateParam { SrcFullPath = args[4], TgtDir = Path.Combine(Path.GetTempPath(), "ClientManagerExample", "translated"), TgtLanguageType = LanguageType.ZH },
+                step => Console.WriteLine($"{step.Step} {step.Progress:0}%"));
+            Console.WriteLine("Translated into " + tgtPath + ":");
+            Console.WriteLine(File.ReadAllText(tgtPath));
             ClientManager.Close();
         }
     }

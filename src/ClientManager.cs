@@ -832,9 +832,8 @@ namespace Core.ClientService.Client
 
         private static bool NeedMergeFile(string tgtPath, int count)
         {
-            var ext = Path.GetExtension(tgtPath);
-            // The extension comparison is case-sensitive, so ".DOCX" results are not merged. Both
-            // conditions must hold.
+            var ext = Path.GetExtension(tgtPath)?.ToLowerInvariant();
+            // Both conditions must hold.
             return (ext == ".docx" || ext == ".pptx") && count > 1;
         }
 

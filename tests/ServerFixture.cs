@@ -67,5 +67,38 @@ namespace Core.ClientService.Client.Tests
         {
             ClientManager.Close();
         }
+
+        /// <summary>
+        /// What the action writes to the console, the stand-in server's lines among it.
+        /// </summary>
+        protected static async Task<string> CaptureAsync(Func<Task> action)
+        {
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                await action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+    }
+
+    /// <summary>
+    /// Logged in as alice before each test.
+    /// </summary>
+    public abstract class LoggedInTests : ServerTests, IAsyncLifetime
+    {
+        protected LoggedInTests(ServerFixture server) : base(server)
+        {
+        }
+
+        public Task InitializeAsync() => LoginAsync();
+
+        public Task DisposeAsync() => Task.CompletedTask;
     }
 }

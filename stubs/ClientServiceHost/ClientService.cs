@@ -1,6 +1,7 @@
 // Stand-in for the translation server's IClientService. Sessions by the "sid" header; a
 // document is UTF-8 text and a page is one of its lines.
 using Core.ClientService.DataContract;
+using Core.ClientService.Model;
 using Core.Model;
 using Core.Model.PdfConvert;
 using Lib.Base;
@@ -9,7 +10,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -23,11 +28,15 @@ namespace ClientServiceHost
         public string DonglePassword { get; set; }
         internal string MachineCode { get; set; }
         internal DomainType Domain { get; set; }
+        internal Dictionary<string, string> Memory { get; } = new Dictionary<string, string>();
     }
+
+    public record StoredFile(long Id, User Owner, string FileName, List<string> Lines, LanguageType TgtLanguageType);
 
     public class ClientService : IClientService
     {
         private readonly List<User> _users;
+        private readonly List<StoredFile> _files = new List<StoredFile>();
         private readonly ConcurrentDictionary<string, Session> _sessions = new ConcurrentDictionary<string, Session>();
 
         public ClientService(List<User> users)
@@ -76,24 +85,73 @@ namespace ClientServiceHost
             return Task.CompletedTask;
         }
 
-        public Task<PreTranslateFileResult> PreTranslateFileAsync(PreTranslateFileParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<PreTranslateFileResult>();
-        public Task<FileResult> TranslateFileAsync(int index, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> MergeFileAsync(Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> TranslateFileByFileLibIdAsync(ExportFileParam param, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> PdfConvertAsync(PdfConvertParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> ToPdfAsync(ToPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> PdfToImagePdfAsync(ToPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> ExtractPdfPagesAsync(ExtractPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> PdfRotateAsync(PdfRotateParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> SplitPdfAsync(SplitPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> MergePdfAsync(MergePdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> MergeWordAsync(MergeWordParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> SplitWordAsync(SplitWordParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<int> GetWordPageCountAsync(WordPageParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<int>();
-        public Task<FileResult> EncryptPdfAsync(EncryptPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> DecryptPdfAsync(DecryptPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task<FileResult> CompareAsync(CompareParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<FileResult>();
-        public Task ImportMemoryLibAsync(ImportMemoryLibParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => NotYet<object>();
+        public Task<PreTranslateFileResult> PreTranslateFileAsync(PreTranslateFileParam param, Stream stream, Action<StepInfo> cb, CancellationToken token)
+        {
+            var session = Current();
+            var lines = Lines(stream);
+            lock (_files)
+            {
+                session.File = new StoredFile(_files.Count + 1, session.User, param.FileName, lines, param.TgtLanguageType);
+                _files.Add(session.File);
+            }
+            Console.WriteLine($"Stored file {session.File.Id}: {param.FileName}");
+            var pages = param.PreviousPages > 0 ? lines.Take(param.PreviousPages).ToList() : lines;
+            session.Parts = pages.Chunk(param.SplitPages > 0 ? param.SplitPages : Math.Max(pages.Count, 1)).ToList();
+            Report(cb, CS_PreTranslateStep.Split);
+            return Task.FromResult(new PreTranslateFileResult { SplitCount = session.Parts.Count });
+        }
+
+        public Task<FileResult> TranslateFileAsync(int index, Action<StepInfo> cb, CancellationToken token)
+        {
+            var session = Current();
+            Report(cb, CS_TranslateStep.Translate);
+            return Task.FromResult(TgtZip(session.User, session.File, session.Parts[index]));
+        }
+
+        public Task<FileResult> MergeFileAsync(Action<StepInfo> cb, CancellationToken token)
+        {
+            var session = Current();
+            Report(cb, CS_MergeFileStep.Merge);
+            var text = Translate(session.User, session.Parts.SelectMany(p => p), session.File.TgtLanguageType);
+            return Task.FromResult(new FileResult { Stream = new MemoryStream(Encoding.UTF8.GetBytes(text)), TgtFileName = session.File.FileName });
+        }
+
+        public Task<FileResult> TranslateFileByFileLibIdAsync(ExportFileParam param, Action<StepInfo> cb, CancellationToken token)
+        {
+            var session = Current();
+            var file = Find(session, param.FileLibId);
+            Report(cb, CS_TranslateStep.Translate);
+            return Task.FromResult(TgtZip(session.User, file, file.Lines));
+        }
+
+        public Task<FileResult> PdfConvertAsync(PdfConvertParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".docx", Lines(stream), cb);
+        public Task<FileResult> ToPdfAsync(ToPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".pdf", Lines(stream), cb);
+        public Task<FileResult> PdfToImagePdfAsync(ToPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".pdf", Lines(stream), cb);
+        public Task<FileResult> ExtractPdfPagesAsync(ExtractPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".pdf", Pages(Lines(stream), param.PageNumList), cb);
+        public Task<FileResult> PdfRotateAsync(PdfRotateParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".pdf", Lines(stream), cb);
+        public Task<FileResult> SplitPdfAsync(SplitPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Split(param, param.FileName, ".pdf", Lines(stream), param.PageNumList, cb);
+        public Task<FileResult> MergePdfAsync(MergePdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".pdf", Entries(stream), cb);
+        public Task<FileResult> MergeWordAsync(MergeWordParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".docx", Entries(stream), cb);
+        public Task<FileResult> SplitWordAsync(SplitWordParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Split(param, param.FileName, ".docx", Lines(stream), param.PageNumList, cb);
+        public Task<FileResult> EncryptPdfAsync(EncryptPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".pdf", Lines(stream), cb);
+        public Task<FileResult> DecryptPdfAsync(DecryptPdfParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".pdf", Lines(stream), cb);
+        public Task<FileResult> CompareAsync(CompareParam param, Stream stream, Action<StepInfo> cb, CancellationToken token) => Document(param, param.FileName, ".pdf", Lines(stream), cb);
+
+        public Task<int> GetWordPageCountAsync(WordPageParam param, Stream stream, Action<StepInfo> cb, CancellationToken token)
+        {
+            Current();
+            Report(cb, CS_PdfConvertStep.Convert);
+            return Task.FromResult(Lines(stream).Count);
+        }
+
+        public Task ImportMemoryLibAsync(ImportMemoryLibParam param, Stream stream, Action<StepInfo> cb, CancellationToken token)
+        {
+            var user = Current().User;
+            foreach (var pair in Pairs(stream))
+                user.Memory[pair.Src] = pair.Tgt;
+            return Task.CompletedTask;
+        }
+
         public Task<CorpusResult> CorpusAnalyzeAsync(Stream stream) => NotYet<CorpusResult>();
         public Task<CorpusPairResult> CorpusPairAnalyzeAsync(Stream stream) => NotYet<CorpusPairResult>();
         public Task AddCorpusPairsAsync(ImportCorpusPairs param) => NotYet<object>();
@@ -106,6 +164,86 @@ namespace ClientServiceHost
         public Task ShareTranslateFile(long fileId, string email) => NotYet<object>();
         public Task ShareTranslateTexts(Stream stream, string email, string fileName, LanguageType? srcLang, LanguageType? tgtLang) => NotYet<object>();
         public Task<LanguageType> GetTranslateTextsLang(string text) => NotYet<LanguageType>();
+
+        private static string Translate(User user, IEnumerable<string> lines, LanguageType tgt)
+        {
+            return string.Join("\n", lines.Select(l => user != null && user.Memory.TryGetValue(l, out var t) ? t : $"[{tgt}] {l}"));
+        }
+
+        private static FileResult TgtZip(User user, StoredFile file, IEnumerable<string> lines)
+        {
+            return Zip(file.FileName, ("Tgt" + Path.GetExtension(file.FileName), Translate(user, lines, file.TgtLanguageType)));
+        }
+
+        private Task<FileResult> Document(object param, string fileName, string ext, IEnumerable<string> lines, Action<StepInfo> cb, [CallerMemberName] string call = null)
+        {
+            return Documents(param, fileName, ext, new[] { ("", lines) }, cb, call);
+        }
+
+        private Task<FileResult> Split(object param, string fileName, string ext, List<string> lines, List<int> pageNumList, Action<StepInfo> cb, [CallerMemberName] string call = null)
+        {
+            return Documents(param, fileName, ext, pageNumList.Select(p => ("_" + p, Pages(lines, new List<int> { p }))), cb, call);
+        }
+
+        /// <summary>
+        /// A zip with a file "name[suffix]ext" per part: a line with the call's name and its param, then the part's text.
+        /// </summary>
+        private Task<FileResult> Documents(object param, string fileName, string ext, IEnumerable<(string Suffix, IEnumerable<string> Lines)> files, Action<StepInfo> cb, string call)
+        {
+            Current();
+            Report(cb, CS_PdfConvertStep.Convert);
+            var head = call.Replace("Async", "") + " " + JsonSerializer.Serialize(param, param.GetType());
+            var name = Path.GetFileNameWithoutExtension(fileName);
+            return Task.FromResult(Zip(fileName, files.Select(f => (name + f.Suffix + ext, string.Join("\n", f.Lines.Prepend(head)))).ToArray()));
+        }
+
+        private static FileResult Zip(string tgtFileName, params (string Name, string Text)[] entries)
+        {
+            var memory = new MemoryStream();
+            using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
+            {
+                foreach (var (name, text) in entries)
+                {
+                    using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                    writer.Write(text);
+                }
+            }
+            memory.Position = 0;
+            return new FileResult { Stream = memory, TgtFileName = tgtFileName };
+        }
+
+        private static IEnumerable<string> Pages(List<string> lines, List<int> pageNumList)
+        {
+            return pageNumList.Select(p => lines[p - 1]);
+        }
+
+        private static List<string> Entries(Stream stream)
+        {
+            using var zip = new ZipArchive(stream);
+            return zip.Entries.SelectMany(e => Lines(e.Open())).ToList();
+        }
+
+        private static List<CorpusPair> Pairs(Stream stream)
+        {
+            return Lines(stream).Select(l => l.Split('\t')).Where(p => p.Length == 2).Select(p => new CorpusPair { Src = p[0], Tgt = p[1] }).ToList();
+        }
+
+        private static List<string> Lines(Stream stream)
+        {
+            var text = new StreamReader(stream).ReadToEnd().ReplaceLineEndings("\n").TrimEnd('\n');
+            return text.Length == 0 ? new List<string>() : text.Split('\n').ToList();
+        }
+
+        private static void Report(Action<StepInfo> cb, Enum step)
+        {
+            cb(new StepInfo { Step = Convert.ToInt32(step), Progress = 100 });
+        }
+
+        private StoredFile Find(Session session, long fileId)
+        {
+            lock (_files)
+                return _files.FirstOrDefault(f => f.Id == fileId && f.Owner == session.User) ?? throw new FileNotFoundException($"No file {fileId} in the library.");
+        }
 
         private Task<T> NotYet<T>()
         {
@@ -135,6 +273,8 @@ namespace ClientServiceHost
             public string Token { get; set; }
             public User User { get; set; }
             public bool IsKicked { get; set; }
+            public StoredFile File { get; set; }
+            public List<string[]> Parts { get; set; }
         }
     }
 }
