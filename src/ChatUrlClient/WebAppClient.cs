@@ -4,9 +4,6 @@ using System.Threading.Tasks;
 
 namespace ChatUrlClient
 {
-    /// <summary>
-    /// Client of the chat web app: asks it for a new chat URL for an account.
-    /// </summary>
     public class WebAppClient
     {
         private static readonly HttpClient Http = new HttpClient();

@@ -32,9 +32,7 @@ namespace Core.Model
 
     public static class EngineTypeExtensions
     {
-        /// <summary>
-        /// The engine's initials, its capitals and digits ("DeepL" -> "DL"), or the name itself where it has none.
-        /// </summary>
+        // "DeepL" -> "DL"
         public static string ToEngineTypeCodeFromName(this string name)
         {
             var code = new string(name.Where(c => char.IsUpper(c) || char.IsDigit(c)).ToArray());

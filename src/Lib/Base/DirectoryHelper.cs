@@ -4,9 +4,6 @@ namespace Lib.Base
 {
     public static class DirectoryHelper
     {
-        /// <summary>
-        /// Copies the tree into tgt, creating folders and overwriting files of the same name.
-        /// </summary>
         public static void CopyFolder(string src, string tgt)
         {
             Directory.CreateDirectory(tgt);

@@ -8,9 +8,6 @@ namespace Lib.Base
 {
     public static class HardwareHelper
     {
-        /// <summary>
-        /// The first up, non-loopback adapter's MAC and the machine name, with a hash of the two as code.
-        /// </summary>
         public static (string code, string mac, string computerName) GetHardwareInformation()
         {
             var adapter = NetworkInterface.GetAllNetworkInterfaces()

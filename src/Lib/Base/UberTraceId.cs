@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 namespace Lib.Base
 {
-    /// <summary>
-    /// Puts a new trace id under "uber-trace-id" in the header, and takes it out again on Dispose.
-    /// </summary>
     public class UberTraceId : IDisposable
     {
         private const string Key = "uber-trace-id";
