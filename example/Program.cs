@@ -18,6 +18,7 @@ namespace Example
             await ClientManager.ConnectAsync();
             var login = await ClientManager.LoginAsync(args[2], args[3], default);
             Console.WriteLine("Logged in as " + login.UserName);
+            Console.WriteLine(await ClientManager.TranslateTextsAsync("Hello\nWorld", LanguageType.EN, LanguageType.ZH, default));
             var tgtPath = await ClientManager.MergeTranslateFileAsync(
                 new TranslateParam { SrcFullPath = args[4], TgtDir = Path.Combine(Path.GetTempPath(), "ClientManagerExample", "translated"), TgtLanguageType = LanguageType.ZH },
                 step => Console.WriteLine($"{step.Step} {step.Progress:0}%"));

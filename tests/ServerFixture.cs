@@ -12,24 +12,22 @@ using Xunit;
 
 namespace Core.ClientService.Client.Tests
 {
-    /// <summary>
-    /// ClientServiceHost on free loopback ports.
-    /// </summary>
+    // ClientServiceHost on free loopback ports.
     public sealed class ServerFixture : IAsyncLifetime
     {
-        public WebApplication App { get; private set; }
+        private WebApplication _app;
         public int Port { get; } = FreePort();
         public int WebPort { get; } = FreePort();
 
         public Task InitializeAsync()
         {
-            App = ServiceHost.Create(Port, WebPort);
-            return App.StartAsync();
+            _app = ServiceHost.Create(Port, WebPort);
+            return _app.StartAsync();
         }
 
         public async Task DisposeAsync()
         {
-            await App.DisposeAsync();
+            await _app.DisposeAsync();
         }
 
         private static int FreePort()
@@ -42,9 +40,7 @@ namespace Core.ClientService.Client.Tests
         }
     }
 
-    /// <summary>
-    /// Points ClientManager at the fixture's server with a fresh temp folder, and closes it after each test.
-    /// </summary>
+    // ClientManager on the fixture's server with a fresh temp folder, closed after each test.
     public abstract class ServerTests : IClassFixture<ServerFixture>, IDisposable
     {
         protected ServerTests(ServerFixture server)
@@ -57,10 +53,10 @@ namespace Core.ClientService.Client.Tests
         protected ServerFixture Server { get; }
         protected string Dir { get; }
 
-        protected static async Task LoginAsync(string user = "alice")
+        protected static async Task LoginAsync()
         {
             await ClientManager.ConnectAsync();
-            await ClientManager.LoginAsync(user, user + "-pwd", default);
+            await ClientManager.LoginAsync("alice", "alice-pwd", default);
         }
 
         public void Dispose()
@@ -68,9 +64,7 @@ namespace Core.ClientService.Client.Tests
             ClientManager.Close();
         }
 
-        /// <summary>
-        /// What the action writes to the console, the stand-in server's lines among it.
-        /// </summary>
+        // What the action writes to the console, the stand-in server's lines among it.
         protected static async Task<string> CaptureAsync(Func<Task> action)
         {
             var console = Console.Out;
@@ -88,9 +82,6 @@ namespace Core.ClientService.Client.Tests
         }
     }
 
-    /// <summary>
-    /// Logged in as alice before each test.
-    /// </summary>
     public abstract class LoggedInTests : ServerTests, IAsyncLifetime
     {
         protected LoggedInTests(ServerFixture server) : base(server)

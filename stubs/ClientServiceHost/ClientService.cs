@@ -61,8 +61,7 @@ namespace ClientServiceHost
         public Task<ClientLoginResult> LoginAsync(string userName, string password, LoginApp app, DomainType type, byte[] dongleData, MachineCode machineCode, string twoLetterISOLanguageName)
         {
             var session = _sessions.GetValueOrDefault(SessionId()) ?? throw new UnauthorizedAccessException("No session: call GetUserType first.");
-            var user = _users.FirstOrDefault(u => u.Name == userName && u.Password == password)
-                ?? throw new UnauthorizedAccessException("Wrong user name or password.");
+            var user = FindAccount(userName, password) ?? throw new UnauthorizedAccessException("Wrong user name or password.");
             if (user.Type.HasFlag(UserEncryptionType.Dongle) && !Dongle.EncryptionData(user.DonglePassword, session.Token).SequenceEqual(dongleData ?? Array.Empty<byte>()))
                 throw new UnauthorizedAccessException("The dongle's answer is wrong.");
             if (user.Type.HasFlag(UserEncryptionType.MachineCode))
@@ -146,24 +145,83 @@ namespace ClientServiceHost
 
         public Task ImportMemoryLibAsync(ImportMemoryLibParam param, Stream stream, Action<StepInfo> cb, CancellationToken token)
         {
-            var user = Current().User;
-            foreach (var pair in Pairs(stream))
-                user.Memory[pair.Src] = pair.Tgt;
+            Remember(Current().User, Pairs(stream));
             return Task.CompletedTask;
         }
 
-        public Task<CorpusResult> CorpusAnalyzeAsync(Stream stream) => NotYet<CorpusResult>();
-        public Task<CorpusPairResult> CorpusPairAnalyzeAsync(Stream stream) => NotYet<CorpusPairResult>();
-        public Task AddCorpusPairsAsync(ImportCorpusPairs param) => NotYet<object>();
-        public Task<IList<DomainTypeItem>> GetDomainTypesListAsync(string lang) => NotYet<IList<DomainTypeItem>>();
-        public Task<IList<DomainTypeItem>> GetUserDomainTypesAsync() => NotYet<IList<DomainTypeItem>>();
-        public Task SetUserCurrentDomainTypeAsync(DomainType type) => NotYet<object>();
-        public Task<IList<LanguageTypeInfo>> GetUserLanguageTypeList(string lang) => NotYet<IList<LanguageTypeInfo>>();
-        public Task<string> TranslateTextsAsync(TranslateTextsParam param) => NotYet<string>();
-        public Task<string> TranslateTextsNoLoginAsync(TranslateTextsParam param) => NotYet<string>();
-        public Task ShareTranslateFile(long fileId, string email) => NotYet<object>();
-        public Task ShareTranslateTexts(Stream stream, string email, string fileName, LanguageType? srcLang, LanguageType? tgtLang) => NotYet<object>();
-        public Task<LanguageType> GetTranslateTextsLang(string text) => NotYet<LanguageType>();
+        public Task<CorpusResult> CorpusAnalyzeAsync(Stream stream)
+        {
+            Current();
+            return Task.FromResult(new CorpusResult { SentenceCount = Lines(stream).Count(l => l.Trim().Length > 0) });
+        }
+
+        public Task<CorpusPairResult> CorpusPairAnalyzeAsync(Stream stream)
+        {
+            Current();
+            return Task.FromResult(new CorpusPairResult { Pairs = Pairs(stream) });
+        }
+
+        public Task AddCorpusPairsAsync(ImportCorpusPairs param)
+        {
+            Remember(Current().User, param.Pairs);
+            return Task.CompletedTask;
+        }
+
+        public Task<IList<DomainTypeItem>> GetDomainTypesListAsync(string lang) => Task.FromResult(Domains());
+        public Task<IList<DomainTypeItem>> GetUserDomainTypesAsync() => Task.FromResult(Domains());
+
+        public Task SetUserCurrentDomainTypeAsync(DomainType type)
+        {
+            var user = Current().User;
+            user.Domain = Enum.IsDefined(type) ? type : throw new ArgumentException($"No domain type {(int)type}.");
+            return Task.CompletedTask;
+        }
+
+        public Task<IList<LanguageTypeInfo>> GetUserLanguageTypeList(string lang)
+        {
+            Current();
+            return Task.FromResult<IList<LanguageTypeInfo>>(Enum.GetValues<LanguageType>().Select(l => new LanguageTypeInfo { LanguageType = l, Name = l.ToString() }).ToList());
+        }
+
+        public Task<string> TranslateTextsAsync(TranslateTextsParam param) => Task.FromResult(Translate(Current().User, Lines(param.SrcContent), param.TgtLanguageType));
+        public Task<string> TranslateTextsNoLoginAsync(TranslateTextsParam param) => Task.FromResult(Translate(null, Lines(param.SrcContent), param.TgtLanguageType));
+
+        public Task ShareTranslateFile(long fileId, string email)
+        {
+            var file = Find(Current(), fileId);
+            Console.WriteLine($"Mail to {email}: the translation of file {fileId}, {file.FileName}");
+            return Task.CompletedTask;
+        }
+
+        public Task ShareTranslateTexts(Stream stream, string email, string fileName, LanguageType? srcLang, LanguageType? tgtLang)
+        {
+            Current();
+            Console.WriteLine($"Mail to {email}: {fileName}, {srcLang} to {tgtLang}, {Lines(stream).Count} lines");
+            return Task.CompletedTask;
+        }
+
+        public Task<LanguageType> GetTranslateTextsLang(string text)
+        {
+            Current();
+            return Task.FromResult(text.Any(c => c >= '\u4e00' && c <= '\u9fff') ? LanguageType.ZH : LanguageType.EN);
+        }
+
+        public User FindAccount(string userName, string password)
+        {
+            return _users.FirstOrDefault(u => u.Name == userName && u.Password == password);
+        }
+
+        private IList<DomainTypeItem> Domains()
+        {
+            var user = Current().User;
+            return Enum.GetValues<DomainType>().Select(d => new DomainTypeItem { DomainType = d, Name = d.ToString(), IsCurrent = d == user.Domain }).ToList();
+        }
+
+        private static void Remember(User user, IEnumerable<CorpusPair> pairs)
+        {
+            foreach (var pair in pairs)
+                user.Memory[pair.Src] = pair.Tgt;
+        }
 
         private static string Translate(User user, IEnumerable<string> lines, LanguageType tgt)
         {
@@ -230,7 +288,12 @@ namespace ClientServiceHost
 
         private static List<string> Lines(Stream stream)
         {
-            var text = new StreamReader(stream).ReadToEnd().ReplaceLineEndings("\n").TrimEnd('\n');
+            return Lines(new StreamReader(stream).ReadToEnd());
+        }
+
+        private static List<string> Lines(string text)
+        {
+            text = text.ReplaceLineEndings("\n").TrimEnd('\n');
             return text.Length == 0 ? new List<string>() : text.Split('\n').ToList();
         }
 
@@ -243,12 +306,6 @@ namespace ClientServiceHost
         {
             lock (_files)
                 return _files.FirstOrDefault(f => f.Id == fileId && f.Owner == session.User) ?? throw new FileNotFoundException($"No file {fileId} in the library.");
-        }
-
-        private Task<T> NotYet<T>()
-        {
-            Current();
-            throw new NotImplementedException();
         }
 
         /// <summary>

@@ -3,6 +3,7 @@
 using Core.ClientService.DataContract;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -15,6 +16,8 @@ using System.Text.Json.Serialization;
 
 namespace ClientServiceHost
 {
+    public record ChatAccount(string Account, string Password);
+
     public static class ServiceHost
     {
         public static WebApplication Create(int grpcPort, int webPort)
@@ -37,6 +40,9 @@ namespace ClientServiceHost
             builder.Services.AddSingleton(new NetRpcService(typeof(IClientService), service));
             var app = builder.Build();
             app.MapGrpcService<NetRpcService>();
+            app.MapPost("/api/chat-url", (ChatAccount body, HttpRequest request) => service.FindAccount(body.Account, body.Password) != null
+                ? Results.Text($"{request.Scheme}://{request.Host}/chat/{Guid.NewGuid():N}")
+                : Results.Unauthorized());
             return app;
         }
     }
