@@ -25,9 +25,9 @@ namespace NetRpc.Grpc
 
     public static class NetRpcManager
     {
-        public static ClientProxy<T> CreateClientProxy<T>(GrpcClientOptions options, int timeoutInterval, int hearbeatInterval) where T : class
+        public static ClientProxy<T> CreateClientProxy<T>(GrpcClientOptions options, int timeoutInterval, int heartbeatInterval) where T : class
         {
-            return new ClientProxy<T>(options, timeoutInterval, hearbeatInterval);
+            return new ClientProxy<T>(options, timeoutInterval, heartbeatInterval);
         }
     }
 }
@@ -74,17 +74,17 @@ namespace NetRpc
         private readonly GrpcChannel _channel;
         private readonly CallInvoker _invoker;
         private readonly int _timeoutInterval;
-        private readonly int _hearbeatInterval;
+        private readonly int _heartbeatInterval;
         private Timer _timer;
         private bool _isConnected;
 
-        internal ClientProxy(GrpcClientOptions options, int timeoutInterval, int hearbeatInterval)
+        internal ClientProxy(GrpcClientOptions options, int timeoutInterval, int heartbeatInterval)
         {
             _channel = GrpcChannel.ForAddress($"http://{options.Host}:{options.Port}",
                 new GrpcChannelOptions { MaxReceiveMessageSize = null, MaxSendMessageSize = null });
             _invoker = _channel.CreateCallInvoker();
             _timeoutInterval = timeoutInterval;
-            _hearbeatInterval = hearbeatInterval;
+            _heartbeatInterval = heartbeatInterval;
             Proxy = DispatchProxy.Create<T, CallProxy>();
             ((CallProxy)(object)Proxy).Handler = (method, args) =>
             {
@@ -132,7 +132,7 @@ namespace NetRpc
                 catch
                 {
                 }
-            }, null, isImmediate ? 0 : _hearbeatInterval, _hearbeatInterval);
+            }, null, isImmediate ? 0 : _heartbeatInterval, _heartbeatInterval);
         }
 
         public void Dispose()
